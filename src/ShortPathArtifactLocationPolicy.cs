@@ -1,0 +1,47 @@
+using System;
+using Bee.NativeProgramSupport;
+using Bee.Tools;
+using NiceIO;
+
+namespace PlayerBuildProgramLibrary
+{
+    public class ShortPathArtifactLocationPolicy : ArtifactLocationPolicy
+    {
+        public override NPath Root { get; }
+
+        /// <summary>
+        /// With hashing on, every program and configuration pair shares one 5-character folder
+        /// under artifactsPath. Without it, both names appear in full, giving longer but readable
+        /// paths.
+        /// </summary>
+        public ShortPathArtifactLocationPolicy(NPath artifactsPath, NativeProgram program, NativeProgramConfiguration configuration, bool hashProgramAndConfig = true)
+        {
+            if (hashProgramAndConfig)
+            {
+                var hash = new KnuthHash();
+                hash.Add(program.Name);
+                hash.Add(configuration.Identifier);
+                Root = $"{artifactsPath}/{hash.GetStringValue(5)}";
+            }
+            else
+            {
+                Root = $"{artifactsPath}/{program.Name}/{configuration.Identifier}";
+            }
+        }
+
+        static string ShortenedNameWithoutExtensionFor(NPath path)
+        {
+            var hash = new KnuthHash();
+            hash.Add(path);
+            // Keeps a 4-character hash of the full path plus at most the last 10 characters of the
+            // file name, so "VeryLongSourceFileName" becomes "xxxx_leFileName".
+            return hash.GetStringValue(4) +"_" + path.FileNameWithoutExtension.Substring(Math.Max(0, path.FileNameWithoutExtension.Length - 10));
+        }
+
+        public override NPath ForGeneratedLumpCppFilePath(NPath directoryContainingLumpedFiles, string extension, int bucketIdentifier)
+            => Root.Combine($"{ShortenedNameWithoutExtensionFor(directoryContainingLumpedFiles)}{bucketIdentifier}.lump.cpp");
+
+        protected override NPath ForObjectFileImpl(NPath sourceFile, string objectExtension)
+            => Root.Combine(ShortenedNameWithoutExtensionFor(sourceFile) + "."+objectExtension);
+    }
+}
