@@ -811,7 +811,7 @@ namespace PlayerBuildProgramLibrary
 
                 // The backup folder is named after the first plugin file, and the placeholder file
                 // written when no symbols exist is not copied.
-                files.AddRange(FilesHelper.SetupCopyOfGeneratedFilesInDirectory($"{PlayerBackupDir}/{results.FirstOrDefault(new("GeneratedPlugin")).FileNameWithoutExtension}",
+                files.AddRange(FilesHelper.SetupCopyOfGeneratedFilesInDirectory($"{PlayerBackupDir}/{results.FirstOrDefault(new NPath("GeneratedPlugin")).FileNameWithoutExtension}",
                     symbolDir,
                     path => path.FileName != "no_symbols_were_generated.txt"));
             }

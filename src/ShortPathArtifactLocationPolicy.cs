@@ -8,6 +8,10 @@ namespace PlayerBuildProgramLibrary
     public class ShortPathArtifactLocationPolicy : ArtifactLocationPolicy
     {
         public override NPath Root { get; }
+        public int NumberOfCharactersToUseForFilename { get; set; } = 10;
+        public int NumberOfCharactersToUseForHash { get; set; } = 4;
+
+        public ShortPathArtifactLocationPolicy(NPath root) => Root = root;
 
         /// <summary>
         /// With hashing on, every program and configuration pair shares one 5-character folder
@@ -29,13 +33,13 @@ namespace PlayerBuildProgramLibrary
             }
         }
 
-        static string ShortenedNameWithoutExtensionFor(NPath path)
+        string ShortenedNameWithoutExtensionFor(NPath path)
         {
             var hash = new KnuthHash();
             hash.Add(path);
             // Keeps a 4-character hash of the full path plus at most the last 10 characters of the
             // file name, so "VeryLongSourceFileName" becomes "xxxx_leFileName".
-            return hash.GetStringValue(4) +"_" + path.FileNameWithoutExtension.Substring(Math.Max(0, path.FileNameWithoutExtension.Length - 10));
+            return hash.GetStringValue(NumberOfCharactersToUseForHash) +"_" + path.FileNameWithoutExtension.Substring(Math.Max(0, path.FileNameWithoutExtension.Length - NumberOfCharactersToUseForFilename));
         }
 
         public override NPath ForGeneratedLumpCppFilePath(NPath directoryContainingLumpedFiles, string extension, int bucketIdentifier)
