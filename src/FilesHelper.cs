@@ -216,15 +216,15 @@ namespace PlayerBuildProgramLibrary
                     continue;
                 }
 
-                // Only the first code point of each element is checked, so a base letter followed
-                // by its combining marks is kept as a whole.
+                // A text element holds a base letter together with its combining marks, so the
+                // marks are dropped from within each element.
                 var unicodeCategory = CharUnicodeInfo.GetUnicodeCategory(character, 0);
                 if (unicodeCategory == UnicodeCategory.NonSpacingMark)
                 {
                     continue;
                 }
 
-                validStringBuilder.Append(character);
+                validStringBuilder.Append(string.Concat(character.Where(c => CharUnicodeInfo.GetUnicodeCategory(c) != UnicodeCategory.NonSpacingMark)));
             }
 
             // Anything left that still decomposes is recombined, so the name is returned in
