@@ -34,9 +34,9 @@ namespace Unity.Options
         /// <typeparamref name="T"/> has no such member.
         /// </summary>
         public static string NameFor<T>(string memberName) =>
-            typeof(T).GetProperty(memberName) is { } property ? NameFor<OptionAliasAttribute>(property) : null;
+            typeof(T).GetProperty(memberName) is { } property ? OptionName<OptionAliasAttribute>(property) : null;
 
-        internal static string NameFor<TAttribute>(PropertyInfo property) where TAttribute : OptionAliasAttribute =>
+        internal static string OptionName<TAttribute>(PropertyInfo property) where TAttribute : OptionAliasAttribute =>
             "--" + (property.GetCustomAttribute<TAttribute>()?.Name ?? Regex.Replace(property.Name, "(?<=[a-z0-9])([A-Z])", "-$1").ToLowerInvariant());
 
         /// <summary>
@@ -46,7 +46,7 @@ namespace Unity.Options
         internal static IEnumerable<string> ArgumentsFor(object options) =>
             options.GetType().GetProperties().SelectMany(property =>
             {
-                var name = NameFor<OptionAliasAttribute>(property);
+                var name = OptionName<OptionAliasAttribute>(property);
                 return property.GetValue(options) switch
                 {
                     null or false => Array.Empty<string>(),
@@ -81,7 +81,7 @@ namespace Unity.Options
                         options.TryAdd(option.Key, option.Value);
                 }
                 else
-                    options.TryAdd(OptionsFormatter.NameFor<TAttribute>(property), (instance, property));
+                    options.TryAdd(OptionsFormatter.OptionName<TAttribute>(property), (instance, property));
             }
             return options;
         }
