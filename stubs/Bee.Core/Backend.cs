@@ -43,7 +43,7 @@ namespace Bee.Core
         /// </summary>
         public void RegisterRPCHandler(string name, Action<object> handler) => _rpcHandlers[name] = handler;
 
-        BackendAction Add(string name, NPath[] targets, NPath[] inputs, string commandLine, Action<CSharpActionContext> run)
+        void Add(string name, NPath[] targets, NPath[] inputs, string commandLine, Action<CSharpActionContext> run)
         {
             var action = new BackendAction { Name = name, Targets = targets, Inputs = inputs, CommandLine = commandLine, Run = run };
             foreach (var target in targets)
@@ -53,7 +53,6 @@ namespace Bee.Core
                 _producers[target.MakeAbsolute()] = action;
             }
             _actions.Add(action);
-            return action;
         }
 
         public void AddAction(string actionName, NPath[] targetFiles, NPath[] inputs, string executableStringRepresentation, string[] commandLineArguments,

@@ -112,13 +112,13 @@ namespace Bee.NativeProgramSupport
         {
             var policy = ArtifactLocationPolicy.Factory(this, config);
             var objects = new List<NPath>();
+            var excluded = NonLumpableFiles.Select(f => f.MakeAbsolute()).ToArray();
             foreach (var source in Sources.Distinct())
             {
                 var file = source;
                 if (!source.HasExtension("c", "cc", "cpp"))
                 {
                     file = policy.ForGeneratedLumpCppFilePath(source, "cpp", 0);
-                    var excluded = NonLumpableFiles.Select(f => f.MakeAbsolute()).ToArray();
                     Backend.Current.AddCSharpAction("LumpCpp", new[] { file }, new[] { source }, context => context.Targets[0].WriteAllText(
                         string.Concat(source.Files("*.cpp").Select(f => f.MakeAbsolute()).Except(excluded).Select(f => $"#include {f.InQuotes()}\n"))));
                 }
