@@ -1,6 +1,6 @@
-// Stand-in for the IL-to-C++ converter's and the managed code linker's build logic. The tools do
-// not run here: this declares their commands from the requests and the C++ program that compiles
-// the converter's output with the machine's compiler.
+// Stand-in for the IL-to-C++ converter's and the managed code linker's build logic: this declares
+// their commands from the requests (the tools themselves are the stand-ins in stubs/tools) and the
+// C++ program that compiles the converter's output with the machine's compiler.
 using System;
 using System.Collections.Generic;
 using System.Linq;
