@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Bee.Core;
 using NiceIO;
 using PlayerBuildProgramLibrary;
+using PlayerBuildProgramLibrary.Data;
 using Unity.IL2CPP.Bee.BuildLogic;
 
 namespace Example
@@ -38,17 +40,37 @@ namespace Example
         {
             try
             {
-                using var program = new DesktopPlayerBuildProgram(args);
-                program.RunBuildProgram();
-                // The host's part: build what the program declared.
-                Backend.Current.Build("Player");
-                return 0;
+                // The host's part: build what the program declared, then declare again with a fresh
+                // program, as the backend reruns a build program whose listed folders changed (the
+                // linker's and the converter's output), until the graph stays the same.
+                NPath[] declared = null;
+                while (true)
+                {
+                    using var program = new DesktopPlayerBuildProgram(args);
+                    Backend.Current.RegisterRPCHandler("GenerateNativePluginsForAssemblies", GenerateNativePlugins);
+                    program.RunBuildProgram();
+                    if (declared != null && Backend.Current.AllOutputFiles.SequenceEqual(declared))
+                        return 0;
+                    declared = Backend.Current.AllOutputFiles;
+                    Backend.Current.Build("Player");
+                }
             }
             catch (Exception e)
             {
                 PlayerBuildProgramBase.EmitError(e.Message);
                 return 1;
             }
+        }
+
+        /// <summary>
+        /// Stands in for the editor's callback that makes native plugins of the managed assemblies:
+        /// one plugin naming them, one a line, and no symbols.
+        /// </summary>
+        static void GenerateNativePlugins(object argument)
+        {
+            var arguments = (GenerateNativePluginsForAssembliesArgs)argument;
+            File.WriteAllLines($"{arguments.PluginOutputFolder}/lib_burst_generated.so", arguments.Assemblies);
+            File.WriteAllText($"{arguments.SymbolOutputFolder}/no_symbols_were_generated.txt", "");
         }
     }
 }
