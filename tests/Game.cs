@@ -46,6 +46,9 @@ namespace PlayerBuildProgramLibrary.Tests
     /// </summary>
     public sealed class Game : IDisposable
     {
+        /// <summary>The tool stand-ins of the checkout, which the configuration data points at.</summary>
+        public static readonly NPath Tools = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../stubs/tools"));
+
         readonly string _previousDirectory = Environment.CurrentDirectory;
         public readonly NPath Root = Directory.CreateTempSubdirectory("game").FullName;
         public readonly JsonObject Input;
@@ -63,8 +66,8 @@ namespace PlayerBuildProgramLibrary.Tests
                 {
                   "PlayerBuildConfig": { "DestinationPath": "Build/Game.x86_64", "StagingArea": "Staging", "DataFolder": "Data",
                     "CompanyName": "Acme", "ProductName": "Game", "Architecture": "x64", "ManagedAssemblies": ["Managed/A.dll", "Managed/B.dll"] },
-                  "ConfigurationData": { "Il2CppPath": "Tools/il2cpp/build/il2cpp", "Il2CppDir": "Tools/il2cpp",
-                    "UnityLinkerPath": "{{Root}}/linker.sh", "EditorContentsPath": "Editor" },
+                  "ConfigurationData": { "Il2CppPath": "{{Tools}}/il2cpp/build/il2cpp", "Il2CppDir": "{{Tools}}/il2cpp",
+                    "UnityLinkerPath": "{{Tools}}/linker/linker", "EditorContentsPath": "{{Tools}}/editor" },
                   "PluginsData": { "Plugins": [] }
                 }
                 """).AsObject();
@@ -101,23 +104,15 @@ namespace PlayerBuildProgramLibrary.Tests
         }
 
         /// <summary>
-        /// A linker that copies the allowed assemblies into its output folder and writes its data for
-        /// the editor, naming one engine class.
+        /// Managed code stripping, with the editor's data and the modules asset beside it.
         /// </summary>
-        public void WriteLinker()
+        public void AddLinkerConfig()
         {
-            Write("linker.sh", """
-                for a; do case $a in --out=*) out=${a#*=};; esac; done
-                for a; do case $a in --allowed-assembly=*) cp "${a#*=}" "$out/";; esac; done
-                echo '["Rigidbody"]' > "$out/UnityLinkerToEditorData.json"
-                """);
-            if (!OperatingSystem.IsWindows())
-                File.SetUnixFileMode("linker.sh", UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
             Input["LinkerConfig"] = JsonNode.Parse("""
                 { "AssembliesToProcess": ["A.dll"], "Runtime": "mono", "Profile": "unityaot", "Ruleset": "Aggressive",
                   "EditorToLinkerData": "editor.json", "ModulesAssetPath": "modules.json" }
                 """);
-            Write("editor.json", """["GameObject"]""");
+            Write("editor.json", """["GameObject", "Camera"]""");
             Write("modules.json", """{ "Physics": ["Rigidbody", "Collider"], "Core": ["GameObject"] }""");
         }
 

@@ -1,5 +1,7 @@
 using System;
+using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Text.Json.Nodes;
 using Bee.Core;
 using Bee.NativeProgramSupport;
@@ -22,26 +24,20 @@ namespace PlayerBuildProgramLibrary.Tests
         public void Il2CppPlayerConvertsCompilesAndShipsGameAssembly()
         {
             using var game = Il2CppGame();
+            game.AddLinkerConfig();
+            game.Input["LinkerConfig"]["Runtime"] = "il2cpp";
+            game.Write("Assets/extra.cpp", "extern \"C\" void Extra()\n{\n}\n");
 
-            var output = game.Setup().Il2CppOutputPath;
+            game.Run();
 
-            var converter = Game.Action("IL2CPP_CodeGen");
-            Assert.StartsWith($"\"Tools/il2cpp/build/il2cpp\" --assembly=Library/Bee/artifacts/TestProgram/ManagedStripped/dummy.dll", converter.CommandLine);
-            Assert.Contains($" --generatedcppdir={output}/cpp --emit-null-checks --enable-array-bounds-check ", converter.CommandLine);
-            Assert.Contains($" --data-folder={output}/data --dotnetprofile=unityaot ", converter.CommandLine);
-            Assert.Contains($" --additional-cpp={game.Root}/Assets/extra.cpp ", converter.CommandLine);
-            Assert.Equal(new NPath[] { $"{output}/cpp", $"{output}/data" }, converter.Targets);
-
-            var link = Game.Action("Link");
-            Assert.Matches("^Library/Bee/artifacts/TestProgram/[0-9a-f]{5}/GameAssembly.so$", link.Targets.Single().ToString());
-            var compiles = Backend.Current.Actions.Where(a => a.Name == "C_Cpp").ToArray();
-            Assert.Equal(2, compiles.Length);
-            Assert.All(compiles, c => Assert.Matches($"^{link.Targets[0].Parent}/[0-9a-f]{{12}}_\\.o$", c.Targets.Single().ToString()));
-            Assert.Equal(compiles.Select(c => c.Targets[0]), link.Inputs);
-            // The generated folder is compiled through one lump file of its .cpp files.
-            Assert.Equal($"{output}/cpp", Game.Action("LumpCpp").Inputs.Single());
-            Assert.Contains(Backend.Current.Actions, a => a.Name == "Copy" && a.Inputs[0] == link.Targets[0] && a.Targets[0] == $"{output}/build/GameAssembly.so");
-            Assert.Contains(Backend.Current.Actions, a => a.Name == "Copy" && a.Inputs[0] == $"{output}/build/GameAssembly.so" && a.Targets[0] == "Build/GameAssembly.so");
+            // One function per stripped assembly, converted, and the additional .cpp file.
+            var library = NativeLibrary.Load(Path.GetFullPath("Build/GameAssembly.so"));
+            Assert.All(new[] { "A", "B", "Extra" }, function => Assert.True(NativeLibrary.TryGetExport(library, function, out _), function));
+            NativeLibrary.Free(library);
+            Assert.Equal("A.dll\nB.dll\n", File.ReadAllText("Build/Game_Data/il2cpp_data/Metadata/global-metadata.dat"));
+            Assert.True(File.Exists("Build/Game_Data/il2cpp_data/Resources/A.dll-resources.dat"));
+            Assert.Equal(new[] { "A.cpp", "B.cpp", "dummy.cpp" }, Game.FilesUnder("Build/Game_BackUpThisFolder_ButDontShipItWithYourGame/il2cppOutput"));
+            Assert.False(Directory.Exists("Build/Game_Data/Managed"));
         }
 
         [Fact]
@@ -67,6 +63,8 @@ namespace PlayerBuildProgramLibrary.Tests
         {
             using var game = Il2CppGame();
             game.Config["GenerateIdeProject"] = true;
+            game.Input["ConfigurationData"]["Il2CppPath"] = "Tools/il2cpp/build/il2cpp";
+            game.Input["ConfigurationData"]["Il2CppDir"] = "Tools/il2cpp";
             var il2cpp = game.Input["Il2CppConfig"];
             il2cpp["ToolChainPath"] = "/config/toolchain";
             il2cpp["AdditionalDefines"] = new JsonArray("CONFIG_DEFINE");

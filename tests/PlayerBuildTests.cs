@@ -94,13 +94,13 @@ namespace PlayerBuildProgramLibrary.Tests
             game.Config["ManagedAssemblies"].AsArray().Add("Managed/I18N.West.dll");
             game.Config["Development"] = true;
             game.Config["Services"] = JsonNode.Parse("""{ "EnableAnalytics": true }""");
-            game.WriteLinker();
+            game.AddLinkerConfig();
             game.Write("Managed/A.pdb");
 
             game.Run();
 
             var linker = Game.Action("UnityLinker").CommandLine;
-            Assert.StartsWith($"\"{game.Root}/linker.sh\" ", linker);
+            Assert.StartsWith($"\"{Game.Tools}/linker/linker\" ", linker);
             Assert.Contains($" --include-unity-root-assembly={game.Root}/Managed/A.dll ", linker);
             Assert.Contains($" --include-unity-root-assembly={game.Root}/Managed/I18N.West.dll ", linker);
             Assert.DoesNotContain($"--include-unity-root-assembly={game.Root}/Managed/B.dll", linker);
@@ -146,44 +146,39 @@ namespace PlayerBuildProgramLibrary.Tests
         {
             using var game = new Game();
             game.Config["GenerateNativePluginsForAssembliesSettings"] = JsonNode.Parse("""{ "HasCallback": true, "DisplayName": "Burst" }""");
-            GenerateNativePluginsForAssembliesArgs argument = null;
 
-            game.Setup();
-            Backend.Current.RegisterRPCHandler("GenerateNativePluginsForAssemblies", a =>
-            {
-                argument = (GenerateNativePluginsForAssembliesArgs)a;
-                File.WriteAllText(argument.PluginOutputFolder + "/lib_burst_generated.so", "plugin");
-            });
-            Backend.Current.Build("Player");
+            game.Run();
 
-            Assert.Equal(new[] { "Managed/A.dll", "Managed/B.dll" }, argument.Assemblies);
-            Assert.Equal("Library/Bee/artifacts/TestProgram/AsyncPluginsFromLinker", argument.PluginOutputFolder);
-            Assert.Equal("Library/Bee/artifacts/TestProgram/AsyncPluginsFromLinkerSymbols", argument.SymbolOutputFolder);
-            Assert.Equal("plugin", File.ReadAllText("Build/Game_Data/Plugins/lib_burst_generated.so"));
+            Assert.Equal("Managed/A.dll\nManaged/B.dll\n", File.ReadAllText("Build/Game_Data/Plugins/lib_burst_generated.so"));
+            // The callback made no symbols, and its placeholder file is not backed up.
+            Assert.False(Directory.Exists("Build/Game_BackUpThisFolder_ButDontShipItWithYourGame"));
         }
 
         [Fact]
-        public void EngineStrippingRegistersTheNeededClassesAndDeclaresICallRegistration()
+        public void EngineStrippingRegistersTheNeededClassesAndTheEngineModulesInternalCalls()
         {
             using var game = new Game();
-            game.WriteLinker();
+            game.AddLinkerConfig();
+            File.Copy("Managed/B.dll", "Managed/UnityEngine.PhysicsModule.dll");
+            game.Config["ManagedAssemblies"].AsArray().Add("Managed/UnityEngine.PhysicsModule.dll");
             game.Config["UseIl2Cpp"] = true;
             game.Input["Il2CppConfig"] = JsonNode.Parse("""{ "ConfigurationName": "Release" }""");
 
-            foreach (var (performEngineStripping, classes) in new[] { (true, "GameObject Rigidbody"), (false, "Collider GameObject Rigidbody") })
+            // The linker keeps every class of the modules; the editor's data adds Camera.
+            foreach (var (performEngineStripping, classes) in new[] { (true, "Camera Collider GameObject Rigidbody"), (false, "Collider GameObject Rigidbody") })
             {
                 game.Input["LinkerConfig"]["PerformEngineStripping"] = performEngineStripping;
                 var program = game.Setup(p => p.EngineStripping = true);
                 var registration = program.Il2CppOutputPath.Combine("UnityClassRegistration.cpp");
-                Backend.Current.AddAliasDependency("Registration", new[] { registration });
+                Backend.Current.AddAliasDependency("Registration", new[] { registration, program.Il2CppOutputPath.Combine("UnityICallRegistration.cpp") });
                 Backend.Current.Build("Registration");
 
                 var registered = registration.ReadAllText().Split('\n').Where(l => l.StartsWith("    RegisterClass(")).Select(l => l.Split('"')[1]);
                 Assert.Equal(classes, string.Join(" ", registered));
-                var icall = Game.Action("ICallRegistrationGenerator");
-                Assert.StartsWith("\"Editor/MonoBleedingEdge/bin/mono\" \"Editor/Tools/InternalCallRegistrationWriter/InternalCallRegistrationWriter.exe\" -output=", icall.CommandLine);
-                Assert.Equal(program.Il2CppOutputPath.Combine("UnityICallRegistration.cpp"), icall.Targets.Single());
             }
+            // The second pass finds the stripped assemblies, and only the engine module's internal calls are registered.
+            Assert.Equal("Library/Bee/artifacts/TestProgram/ManagedStripped/UnityEngine.PhysicsModule.dll\n",
+                File.ReadAllText("Library/Bee/artifacts/TestProgram/ManagedStripped/icallsummary.txt"));
         }
     }
 }
