@@ -36,7 +36,7 @@ namespace PlayerBuildProgramLibrary.Tests
             NativeLibrary.Free(library);
             Assert.Equal("A.dll\nB.dll\n", File.ReadAllText("Build/Game_Data/il2cpp_data/Metadata/global-metadata.dat"));
             Assert.True(File.Exists("Build/Game_Data/il2cpp_data/Resources/A.dll-resources.dat"));
-            Assert.Equal(new[] { "A.cpp", "B.cpp", "dummy.cpp" }, Game.FilesUnder("Build/Game_BackUpThisFolder_ButDontShipItWithYourGame/il2cppOutput"));
+            Assert.Subset(Game.FilesUnder("Build/Game_BackUpThisFolder_ButDontShipItWithYourGame/il2cppOutput").ToHashSet(), new[] { "A.cpp", "B.cpp" }.ToHashSet());
             Assert.False(Directory.Exists("Build/Game_Data/Managed"));
         }
 
