@@ -49,9 +49,10 @@ namespace Example
                     using var program = new DesktopPlayerBuildProgram(args);
                     Backend.Current.RegisterRPCHandler("GenerateNativePluginsForAssemblies", GenerateNativePlugins);
                     program.RunBuildProgram();
-                    if (declared != null && Backend.Current.AllOutputFiles.SequenceEqual(declared))
+                    var outputs = Backend.Current.AllOutputFiles;
+                    if (declared != null && outputs.SequenceEqual(declared))
                         return 0;
-                    declared = Backend.Current.AllOutputFiles;
+                    declared = outputs;
                     Backend.Current.Build("Player");
                 }
             }
