@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text.Json.Nodes;
 using Bee.Core;
 using NiceIO;
-using PlayerBuildProgramLibrary.Data;
 using Xunit;
 
 namespace PlayerBuildProgramLibrary.Tests
