@@ -574,9 +574,9 @@ namespace PlayerBuildProgramLibrary
                 AppendLineUnix(commandsSB, $"echo \"Host arch: $HOST_ARCH\"");
                 AppendLineUnix(commandsSB, $"echo \"Bee arch: $HOST_ARCH_BEE\"");
                 AppendLineUnix(commandsSB, $"");
-                // HOST_ARCH is raw uname output, such as "arm64" or "x86_64", so the deploy folder
-                // name must match that spelling.
-                AppendLineUnix(commandsSB, $"IL2CPP_DIR=\"$PROJECT_DIR/Il2CppOutputProject/IL2CPP/build/deploy_$HOST_ARCH\"");
+                // HOST_ARCH is raw uname output, such as "arm64" or "x86_64", while the deploy folders
+                // are named "arm64" and "x64", so the folder uses HOST_ARCH_BEE.
+                AppendLineUnix(commandsSB, $"IL2CPP_DIR=\"$PROJECT_DIR/Il2CppOutputProject/IL2CPP/build/deploy_$HOST_ARCH_BEE\"");
                 AppendLineUnix(commandsSB, $"IL2CPP=\"$IL2CPP_DIR/il2cpp\"");
                 // Both executables are made executable before use, since the copied tool files may
                 // have lost the execute bit.

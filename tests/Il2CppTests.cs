@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -101,6 +102,19 @@ namespace PlayerBuildProgramLibrary.Tests
             Assert.Contains("lipo \"$CONFIGURATION_TEMP_DIR/x64/libGameAssembly.a\" \"$CONFIGURATION_TEMP_DIR/arm64/libGameAssembly.a\" -create -output \"$CONFIGURATION_BUILD_DIR/libGameAssembly.a\"", script);
             Assert.Contains("    IL2CPP_CONFIG=\"Release\"", script);
             Assert.Contains("Unsupported xcode architecture armv7", Assert.Throws<NotSupportedException>(() => program.Script("armv7", commandLine, false)).Message);
+
+            // On an Intel Mac uname says x86_64, and the converter lies in the deploy_x64 folder.
+            game.Write("Il2CppOutputProject/IL2CPP/build/deploy_x64/il2cpp", "echo \"$@\" > il2cpp.args");
+            game.Write("Il2CppOutputProject/IL2CPP/build/deploy_x64/bee_backend/mac-x64/bee_backend");
+            var run = new ProcessStartInfo("bash") { ArgumentList = { "-c", "uname() { echo x86_64; }\n" + program.Script("x64", commandLine, true) } };
+            run.Environment["PROJECT_DIR"] = game.Root.ToString();
+            run.Environment["ARCHS"] = "x86_64";
+            using (var process = Process.Start(run))
+            {
+                process.WaitForExit();
+                Assert.Equal(0, process.ExitCode);
+            }
+            Assert.Contains("--custom --architecture=x64 ", File.ReadAllText("il2cpp.args"));
         }
     }
 }
