@@ -43,7 +43,7 @@ namespace PlayerBuildProgramLibrary
         }
 
         public override NPath ForGeneratedLumpCppFilePath(NPath directoryContainingLumpedFiles, string extension, int bucketIdentifier)
-            => Root.Combine($"{ShortenedNameWithoutExtensionFor(directoryContainingLumpedFiles)}{bucketIdentifier}.lump.cpp");
+            => Root.Combine($"{ShortenedNameWithoutExtensionFor(directoryContainingLumpedFiles)}{bucketIdentifier}.lump.{extension}");
 
         protected override NPath ForObjectFileImpl(NPath sourceFile, string objectExtension)
             => Root.Combine(ShortenedNameWithoutExtensionFor(sourceFile) + "."+objectExtension);

@@ -65,6 +65,7 @@ namespace PlayerBuildProgramLibrary.Tests
 
             Assert.Matches("^artifacts/[0-9a-f]{4}_ceFileName3\\.lump\\.cpp$", shortPath.ToString());
             Assert.Matches("^artifacts/[0-9a-f]{12}_3\\.lump\\.cpp$", playerPath.ToString());
+            Assert.EndsWith(".lump.c", new ShortPathArtifactLocationPolicy("artifacts").ForGeneratedLumpCppFilePath("src/Sources", "c", 0).ToString());
         }
     }
 }
