@@ -37,8 +37,8 @@ namespace PlayerBuildProgramLibrary
         {
             var hash = new KnuthHash();
             hash.Add(path);
-            // Keeps a 4-character hash of the full path plus at most the last 10 characters of the
-            // file name, so "VeryLongSourceFileName" becomes "xxxx_leFileName".
+            // Keeps a hash of the full path plus at most the last characters of the file name (4 and
+            // 10 by default), so "VeryLongSourceFileName" becomes "xxxx_ceFileName".
             return hash.GetStringValue(NumberOfCharactersToUseForHash) +"_" + path.FileNameWithoutExtension.Substring(Math.Max(0, path.FileNameWithoutExtension.Length - NumberOfCharactersToUseForFilename));
         }
 
