@@ -271,31 +271,31 @@ namespace PlayerBuildProgramLibrary
             // The GUID action lists every data-folder file, every managed assembly and the input
             // data file as inputs. Any change to them reruns the action and stamps a fresh
             // build-guid, while an unchanged build keeps the previous one.
-            var list = new List<NPath>();
-            list.Add(BootConfigSrc);
-            list.AddRange(new NPath(PlayerBuildConfig.DataFolder).Files(true));
-            list.AddRange(PlayerBuildConfig.ManagedAssemblies.ToNPaths());
+            var inputs = new List<NPath>();
+            inputs.Add(BootConfigSrc);
+            inputs.AddRange(new NPath(PlayerBuildConfig.DataFolder).Files(true));
+            inputs.AddRange(PlayerBuildConfig.ManagedAssemblies.ToNPaths());
 
             if (InputDataPath != null)
-                list.Add(InputDataPath);
+                inputs.Add(InputDataPath);
 
             Backend.Current.AddCSharpAction("AddBootConfigGUID",
                 new[] {BootConfigArtifact},
-                list.ToArray(),
+                inputs.ToArray(),
                 WriteBootConfigAction);
 
             return BootConfigArtifact;
 
         }
 
-        static void WriteBootConfigAction(CSharpActionContext obj)
+        static void WriteBootConfigAction(CSharpActionContext context)
         {
-            string buildConfigString = obj.Inputs[0].ReadAllText();
+            string buildConfigString = context.Inputs[0].ReadAllText();
             // "N" formats the GUID as 32 hex digits with no hyphens. The line is appended directly
             // to the source text, so the source should end in a newline or the key joins its last
             // line.
             buildConfigString += "build-guid=" + Guid.NewGuid().ToString("N") + "\n";
-            obj.Targets[0].WriteAllText(buildConfigString);
+            context.Targets[0].WriteAllText(buildConfigString);
         }
 
         private List<NPath> SetupDataFiles()
@@ -909,7 +909,7 @@ namespace PlayerBuildProgramLibrary
             {
                 var data = m_Context.InputData.Get<PluginsData>();
 
-                var nPaths = new List<NPath>();
+                var pluginFiles = new List<NPath>();
                 foreach (var plugin in data.Plugins)
                 {
                     // The Plugin class now support collections which currently we are not interested in.
@@ -917,7 +917,7 @@ namespace PlayerBuildProgramLibrary
                     {
                         continue;
                     }
-                    nPaths.AddRange(SetupCopyPlugin(
+                    pluginFiles.AddRange(SetupCopyPlugin(
                         Packages.Resolve(plugin.AssetPath),
                         $"{PlayerPluginsDir}/{plugin.DestinationPath}",
                         plugin));
@@ -928,13 +928,13 @@ namespace PlayerBuildProgramLibrary
                 if (BurstPluginSourcePath != null)
                 {
                     foreach (var file in BurstPluginSourcePath.FilesIfExists())
-                        nPaths.AddRange(SetupCopyPlugin(file, $"{BurstPluginDestinationPath}/{file.FileName}"));
+                        pluginFiles.AddRange(SetupCopyPlugin(file, $"{BurstPluginDestinationPath}/{file.FileName}"));
 
                     foreach (var dir in BurstPluginSourcePath.DirectoriesIfExists())
-                        nPaths.AddRange(SetupCopyPlugin(dir, $"{BurstPluginDestinationPath}/{dir.FileName}"));
+                        pluginFiles.AddRange(SetupCopyPlugin(dir, $"{BurstPluginDestinationPath}/{dir.FileName}"));
                 }
 
-                return nPaths;
+                return pluginFiles;
             }
         }
 
