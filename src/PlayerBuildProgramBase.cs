@@ -962,7 +962,7 @@ namespace PlayerBuildProgramLibrary
 
             // A placeholder dll is listed when the linker produced no assemblies, so the
             // conversion steps still run.
-            var it = new IL2CPPExeBuildProgramData
+            return new IL2CPPExeBuildProgramData
             {
                 ConversionRequest = new ConversionRequest
                 {
@@ -1013,7 +1013,6 @@ namespace PlayerBuildProgramLibrary
                     }
                 }
             };
-            return it;
         }
 
         List<EngineStrippingFlags> GetEngineStrippingFlags()
@@ -1043,7 +1042,7 @@ namespace PlayerBuildProgramLibrary
         /// </summary>
         LinkRequest LinkRequestFor(LinkerConfig linkerConfig, NPath[] inputDirectories, NPath[] assemblies, NPath[] allowedAssemblies, NPath outputDirectory)
         {
-            var linkRequest = new LinkRequest
+            return new LinkRequest
             {
                 IncludeLinkXml = linkerConfig.LinkXmlFiles.Concat(GetPlatformLinkXmls()).ToList(),
                 IncludeUnityRootAssembly = assemblies.Select(path => path.MakeAbsolute().ToString()).ToArray(),
@@ -1070,8 +1069,6 @@ namespace PlayerBuildProgramLibrary
                 ProfilerReport = true,
                 EnableAnalytics = true
             };
-
-            return linkRequest;
         }
 
         /// <summary>
